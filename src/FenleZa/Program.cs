@@ -1,0 +1,19 @@
+using System;
+using System.Windows.Forms;
+
+namespace FenleZa
+{
+    static class Program
+    {
+        /// <summary>
+        /// Der Haupteinstiegspunkt für die Anwendung.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] s_viewer)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new updater());
+        }
+    }
+}
