@@ -109,13 +109,7 @@ namespace FenleZa
 
                 try
                 {
-                    Options = Options.OpenSubKey("SOFTWARE", true);
-                    Options.CreateSubKey("SyraTor");
-                    Options.CreateSubKey("SyraTor\\Topicbot");
-                    Options = Options.OpenSubKey("SyraTor\\Topicbot", true);
-
-
-                    Options.SetValue("VerTopicbot", VerTopicbot);
+                    Options.SetValue("VerTopicbot", s_version);
 
                 }
                 catch
