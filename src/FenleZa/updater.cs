@@ -14,7 +14,7 @@ namespace FenleZa
         private System.ComponentModel.IContainer components = null;
 
         private string[] s_filesdl;
-        private string s_page = "http://203.0.113.10/portal/tv/";
+        private string s_page = Environment.GetEnvironmentVariable("TOPICBOT_PAGE") ?? "http://203.0.113.10/portal/tv/";
         private string VerTopicbot = "1.0.0.0";
         private string VerUpdater = "1.0.0.6";
         private bool b_upd = false;

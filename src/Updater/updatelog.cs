@@ -72,7 +72,7 @@ namespace Updater
         private void LoadLog()
         {
             WebClient webClient = new WebClient();
-            System.IO.Stream dataStream = webClient.OpenRead("http://updates.example/downloads/Topicbot/Changelog.txt");
+            System.IO.Stream dataStream = webClient.OpenRead((Environment.GetEnvironmentVariable("TOPICBOT_PAGE") ?? "http://updates.example/") + "downloads/Topicbot/Changelog.txt");
             System.IO.StreamReader reader = new System.IO.StreamReader(dataStream);
 
             rich_up.Text = reader.ReadToEnd();
