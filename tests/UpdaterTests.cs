@@ -104,22 +104,26 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void Update_EndsTopicBotReplacesListedFilesAndRecordsTheServerVersion()
     {
-        Serve("2.0.0.0", "new.txt", "old.txt", "../outside.txt", "missing.txt");
+        Serve("2.0.0.0", "new.txt", "old.txt", "../outside.txt", "missing.txt", "kept.txt");
         File.WriteAllText(site + "new.txt", "new");
         File.WriteAllText(site + "old.txt", "replaced");
         File.WriteAllText(site + "../outside.txt", "outside");
         File.WriteAllText(app + "old.txt", "old");
+        File.WriteAllText(app + "kept.txt", "kept");
         File.Copy("/bin/sleep", root + "/Topic Bot");
         var topicBot = Process.Start(new ProcessStartInfo(root + "/Topic Bot", "60") { UseShellExecute = false });
 
         StartUpdater();
-        Assert.Equal(new[] { "Updater", "Updater", "Error!", "Error!", "Updater" }, AnswerDialogs("Changes to Topicbot"));
+        Assert.Equal(new[] { "Updater", "Updater", "Error!", "Error!", "Error!", "Updater" }, AnswerDialogs("Changes to Topicbot"));
 
         Assert.True(topicBot.WaitForExit(1000), "the running Topic Bot was not ended");
         Assert.Equal("new", File.ReadAllText(app + "new.txt"));
         Assert.Equal("replaced", File.ReadAllText(app + "old.txt"));
         Assert.False(File.Exists(root + "/outside.txt"));
         Assert.False(File.Exists(app + "missing.txt"));
+        // a failed download keeps the working copy
+        Assert.Equal("kept", File.ReadAllText(app + "kept.txt"));
+        Assert.False(File.Exists(app + "kept.txt.new"));
         Assert.False(File.Exists(app + "Files.txt"));
         // the app folder has no Topic Bot.exe: Close says so in one more dialog
         Assert.Equal(new[] { "Updater" }, PressClose());
@@ -142,6 +146,23 @@ public class UpdaterTests : IDisposable
         Assert.Equal(0, updater.ExitCode);
         Assert.False(File.Exists(app + "new.txt"));
         Assert.False(File.Exists(app + "Files.txt"));
+    }
+
+    [Fact]
+    public void CheckFails_LeavesTopicBotRunningAndDownloadsNothing()
+    {
+        File.WriteAllText(site + "Files.txt", "new.txt");
+        File.WriteAllText(site + "new.txt", "new");
+        File.Copy("/bin/sleep", root + "/Topic Bot");
+        var topicBot = Process.Start(new ProcessStartInfo(root + "/Topic Bot", "60") { UseShellExecute = false });
+
+        StartUpdater();
+        Assert.Equal(new[] { "Updater", "Error!" }, AnswerDialogs("Changes to Topicbot"));
+
+        Assert.Equal(1, updater.ExitCode);
+        Assert.False(topicBot.HasExited, "the running Topic Bot was ended");
+        topicBot.Kill();
+        Assert.False(File.Exists(app + "new.txt"));
     }
 
     [Fact]

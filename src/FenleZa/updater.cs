@@ -178,10 +178,12 @@ namespace FenleZa
                 {
                     string s_local = GetLocalPath(s_filesdl[i]);
 
+                    webClient.DownloadFile(s_page + "downloads/Topicbot/" + s_filesdl[i], s_local + ".new");
+
                     if (System.IO.File.Exists(s_local))
                         System.IO.File.Delete(s_local);
 
-                    webClient.DownloadFile(s_page + "downloads/Topicbot/" + s_filesdl[i], s_local);
+                    System.IO.File.Move(s_local + ".new", s_local);
 
                 }
                 catch
@@ -212,18 +214,19 @@ namespace FenleZa
         {
             try
             {
-                WebClient webClient = new WebClient();
-                System.IO.Stream dataStream = webClient.OpenRead(s_page + "downloads/Topicbot/version.txt");
+                using (WebClient webClient = new WebClient())
+                using (System.IO.Stream dataStream = webClient.OpenRead(s_page + "downloads/Topicbot/version.txt"))
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(dataStream))
+                {
+                    s_version = reader.ReadToEnd();
 
-                System.IO.StreamReader reader = new System.IO.StreamReader(dataStream);
-
-                s_version = reader.ReadToEnd();
-
-                return s_version;
+                    return s_version;
+                }
             }
             catch
             {
                 MessageBox.Show("Error while checking!", "Error!");
+                Environment.Exit(1);
                 return s_version;
             }
 

@@ -71,11 +71,19 @@ namespace Updater
 
         private void LoadLog()
         {
-            WebClient webClient = new WebClient();
-            System.IO.Stream dataStream = webClient.OpenRead((Environment.GetEnvironmentVariable("TOPICBOT_PAGE") ?? "http://updates.example/") + "downloads/Topicbot/Changelog.txt");
-            System.IO.StreamReader reader = new System.IO.StreamReader(dataStream);
-
-            rich_up.Text = reader.ReadToEnd();
+            try
+            {
+                using (WebClient webClient = new WebClient())
+                using (System.IO.Stream dataStream = webClient.OpenRead((Environment.GetEnvironmentVariable("TOPICBOT_PAGE") ?? "http://updates.example/") + "downloads/Topicbot/Changelog.txt"))
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(dataStream))
+                {
+                    rich_up.Text = reader.ReadToEnd();
+                }
+            }
+            catch
+            {
+                MessageBox.Show("Error while loading the changelog!", "Error!");
+            }
         }
 
         private void b_quit_Click(object sender, EventArgs e)
